@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Threading;
+using System.Windows.Threading;
 
 namespace PortableLumberGrader
 {
@@ -35,6 +36,10 @@ namespace PortableLumberGrader
         public abstract class PropertyChangedBase : DisposableBase, INotifyPropertyChanged
         {
             public event PropertyChangedEventHandler PropertyChanged;
+
+            internal static void BeginInvokeOnUI(Action action, DispatcherPriority priority = DispatcherPriority.Background) => ViewModel.PropertyChangedBase.BeginInvokeOnUI(action, priority);
+            internal static void BeginInvokeIfRequired(Action action, DispatcherPriority priority = DispatcherPriority.Background) => ViewModel.PropertyChangedBase.BeginInvokeIfRequired(action, priority);
+            internal static void InvokeIfRequired(Action action, DispatcherPriority priority = DispatcherPriority.Background) => ViewModel.PropertyChangedBase.InvokeIfRequired(action, priority);
 
             protected void RaisePropertyChanged(PropertyChangedEventArgs e)
             {

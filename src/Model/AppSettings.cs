@@ -154,7 +154,7 @@ namespace PortableLumberGrader.Model
           using StreamReader sr = new StreamReader( AppSettings.SettingsFilePath );
           // Strict parsing means a malformed file goes to the catch block and falls back to
           // defaults, instead of being partly applied.
-          JObject jsonObj = JsonHelper.ParseJsonObject( sr, isStrict: true );
+          JObject jsonObj = JsonHelper.ParseJsonObject( sr, loadLineInfo: true );
 
           AppSettings.Current.LoadFrom_Unlocked( jsonObj );
         }
@@ -189,7 +189,7 @@ namespace PortableLumberGrader.Model
     {
       AppSettings result = new AppSettings( isMeasurementSettings: isMeasurementSettings );
       using StringReader sr = new StringReader( json );
-      JObject obj = JsonHelper.ParseJsonObject( sr, isStrict: true );
+      JObject obj = JsonHelper.ParseJsonObject( sr, loadLineInfo: true );
 
       result.LoadFrom_Unlocked( obj );
 

@@ -1,4 +1,4 @@
-using Fakopp.Streams.Sqlite;
+using Zennorio.Streams.Sqlite;
 using Microsoft.Data.Sqlite;
 
 using System;

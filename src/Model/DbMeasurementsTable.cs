@@ -163,7 +163,7 @@ namespace PortableLumberGrader.Model
                         FillArray(measurement, ms);
                     }
                     DateTime timestamp = FromUnixTimestamp(r.GetDouble(4));
-                    AppSettings settings = AppSettings.FromJsonString(r.GetString(5), acceptMeasurementOnly: true);
+                    AppSettings settings = AppSettings.FromJsonString(r.GetString(5), isMeasurementSettings: true);
                     bool isDeleted = ConvertBool(r.GetInt32(6));
                     bool isLogOnly = ConvertBool(r.GetInt32(7));
 

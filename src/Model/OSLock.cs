@@ -19,9 +19,8 @@ namespace PortableLumberGrader.Model
 
         public OSLock(string uniqueId) 
         {
-            // Both parts must hold to throw, so this check rejects no value; a null id throws
-            // inside IndexOf.
-            if (string.IsNullOrEmpty(uniqueId) && uniqueId.IndexOf('\\') != -1)
+            // An empty id, or one with a backslash (which would split the mutex name), is rejected.
+            if (string.IsNullOrEmpty(uniqueId) || uniqueId.IndexOf('\\') != -1)
                 throw new ArgumentException("Invalid parameter: \"uniqueId\"!");
 
             name = uniqueId;

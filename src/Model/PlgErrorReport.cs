@@ -1,10 +1,11 @@
-using Fakopp.ErrorReport;
-using Fakopp.Log;
-using Fakopp.Utils;
-using Fakopp.WPF.Utils;
+using Zennorio.ErrorReport;
+using Zennorio.Log;
+using Zennorio.Utils;
+using Zennorio.WPF.Utils;
 using PortableLumberGrader.View;
 using PortableLumberGrader.ViewModel;
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;

@@ -1,6 +1,6 @@
-using Fakopp.Log;
-using Fakopp.Streams.Sqlite;
-using Fakopp.Utils;
+using Zennorio.Log;
+using Zennorio.Streams.Sqlite;
+using Zennorio.Utils;
 using Microsoft.Data.Sqlite;
 using PortableLumberGrader.ViewModel;
 using System;
@@ -122,6 +122,7 @@ namespace PortableLumberGrader.Model
 
         internal static ProjectFile CreateNew(out FileLocker.UserFacingIOException ioException)
         {
+            Directory.CreateDirectory(AppDataProjectDirPath);
             // Passing default (a null timestamp) names the file after the current local time.
             string dbFilePath = Path.Combine(
                 AppDataProjectDirPath,
@@ -146,6 +147,7 @@ namespace PortableLumberGrader.Model
                 return pf;
             }
 
+            Directory.CreateDirectory(AppDataProjectDirPath);
             var tempDbFilePath = Path.Combine(AppDataProjectDirPath, CreateTimestampFileName());
             try
             {

@@ -160,7 +160,7 @@ namespace PortableLumberGrader.View
         /// <remarks>Call from UI.</remarks>
         internal void Clear__CallFromUI()
         {
-            this.VM?.SetChannelAvailability_CallFromUI(channelAIsAvailable: false, channelBIsAvailable: false);
+            this.VM?.SetChannelAvailability_CallFromUI(hasLeftChannel: false, hasRightChannel: false);
             this.ResetBarPlot_CallFromUI();
             this.ClearTriggerSignalPlot_CallFromUI();
             this.ClearFftPlot_CallFromUI();
@@ -281,17 +281,17 @@ namespace PortableLumberGrader.View
             // The clipping rectangle spans -10 dB upward, from bar value 50 to 70. It must be
             // added first, because other methods fetch it as PlottableList[0].
             var vol_clipping_rect = this.levelPlot.Plot.Add.Rectangle(
-                x1: -0.5,
-                x2: +0.5,
-                y1: DbToBar(-10),
-                y2: 70);
+                left: -0.5,
+                right: +0.5,
+                bottom: DbToBar(-10),
+                top: 70);
             vol_clipping_rect.FillColor = ClippingIndicatorColor;
             vol_clipping_rect.IsVisible = false;
 
             // The bar plot must be the second plottable, because SetPlotBar and HidePlotBar cast
             // PlottableList[1] to BarPlot. Both bars share position 0, and the fast bar is half as
             // wide, so it is drawn inside the slow one.
-            var vol_bar = this.levelPlot.Plot.Add.Bars(positions: [DbToBar(MinVolumeDb), DbToBar(MinVolumeDb)]);
+            var vol_bar = this.levelPlot.Plot.Add.Bars(values: [DbToBar(MinVolumeDb), DbToBar(MinVolumeDb)]);
             vol_bar.ValueLabelStyle.FontSize = (float)this.levelPlot.FindResource("PlotAudioLevelFontSize");
             vol_bar.Bars[0].FillColor = SlowBarColor;
             vol_bar.Bars[0].Position = 0;
@@ -611,8 +611,8 @@ namespace PortableLumberGrader.View
                     top: +absMax);
 
                 var (signalDurationMS, signalAmplitudeDb) =
-                    (LumberSampleViewModel.ToString(signalBuffer.Length * singleSampleDurationMS, 0, includeUnits: false),
-                     LumberSampleViewModel.ToString(AudioBuffer.ToVolumeDb(absMax), 0, includeUnits: false));
+                    (LumberSampleViewModel.ToString(signalBuffer.Length * singleSampleDurationMS, 0),
+                     LumberSampleViewModel.ToString(AudioBuffer.ToVolumeDb(absMax), 0));
 
                 wpfPlot.Plot.Legend.IsVisible = true;
                 var legendFontSize = (float)wpfPlot.FindResource("PlotLegendNormalFontSize");
@@ -709,9 +709,9 @@ namespace PortableLumberGrader.View
                     top: yLimAbs);
 
                 var (peakFreqHzStr, ampStr, snrDbStr) =
-                    (LumberSampleViewModel.ToString(fft!.PeakFrequencyHz, 0, includeUnits: false) + " Hz",
-                     LumberSampleViewModel.ToString(AudioBuffer.ToVolumeDb(plotMagMax * fft!.AmplitudeCorrection), 0, includeUnits: false),
-                     LumberSampleViewModel.ToString(fft!.SNR_dB, 0, includeUnits: false));
+                    (LumberSampleViewModel.ToString(fft!.PeakFrequencyHz, 0) + " Hz",
+                     LumberSampleViewModel.ToString(AudioBuffer.ToVolumeDb(plotMagMax * fft!.AmplitudeCorrection), 0),
+                     LumberSampleViewModel.ToString(fft!.SNR_dB, 0));
 
                 wpfPlot.Plot.Legend.IsVisible = true;
                 var legendFontSize = (float)wpfPlot.FindResource("PlotLegendNormalFontSize");

@@ -12,11 +12,11 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using NAudio.Wave;
 using UnitsNet;
-using Fakopp.Log;
-using Fakopp.Utils;
-using Fakopp.Updater2.WPF;
-using Fakopp.Updater2.WPF.View;
-using Fakopp.WPF.Utils;
+using Zennorio.Log;
+using Zennorio.Utils;
+using Zennorio.Updater2.WPF;
+using Zennorio.Updater2.WPF.View;
+using Zennorio.WPF.Utils;
 using PortableLumberGrader.Model;
 using PortableLumberGrader.ViewModel;
 using Task = System.Threading.Tasks.Task;
@@ -24,7 +24,6 @@ using NAudio.Wave.SampleProviders;
 using CircularBuffer;
 using PortableLumberGrader.Model.Audio;
 using static PortableLumberGrader.Model.Audio.AudioBuffer;
-using Fakopp.WPF.Utils.Visuals;
 
 
 namespace PortableLumberGrader.View
@@ -115,8 +114,6 @@ namespace PortableLumberGrader.View
             {
                 InitFLog();
 
-                FakoppUtils.SilentErrorLog += t => FLog.Debug($"[{t.Item1}] {t.Item2}", t.Item3, t.Item4, t.Item5, t.Item6);
-
                 if (!ShowUpdater(out var checkInternet))
                 {
                     Close();
@@ -124,7 +121,7 @@ namespace PortableLumberGrader.View
                 }
 
 
-                if (!FakoppUtils.TrySetWin11BluetoothDiscoveryModeToAdvanced(out var ex))
+                if (!ZennorioUtils.TrySetWin11BluetoothDiscoveryModeToAdvanced(out var ex))
                 {
                     FLog.Error("Failed to set Bluetooth discovery mode!", ex);
                 }
@@ -409,7 +406,7 @@ namespace PortableLumberGrader.View
                 FLog.Debug($"Log file opened. App version: {AppSettings.CurrentAppVersion}. UTC offset: {utcOffset}");
             };
             FLog.CompressCsvFiles();
-            FakoppUtils.SilentErrorLog += t => FLog.Debug($"[{t.Item1}] {t.Item2}", t.Item3, t.Item4, t.Item5, t.Item6);
+            ZennorioUtils.SilentErrorLog += t => FLog.Debug($"[{t.Item1}] {t.Item2}", t.Item3, t.Item4, t.Item5, t.Item6);
         }
 
 

@@ -304,7 +304,7 @@ public class AudioLevelViewModel : PropertyChangedBase, WpfUtils.IWeakLanguageCh
             Math.Round(settings.FFTSearchRange_MaxVelocityMps))));
     }
 
-    internal (AudioPeakDetector.Result, AppSettings) LastFftResult
+    internal (AudioPeakDetector.Result Result, AppSettings Settings) LastFftResult
     {
         get => _lastFftResult;
         // The setter always notifies, even when the value is equal, so re-assigning the same tuple

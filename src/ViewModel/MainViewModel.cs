@@ -4,7 +4,7 @@ using Zennorio.Utils;
 using Zennorio.WPF.Utils;
 using Microsoft.Win32;
 using PortableLumberGrader.Model;
-using PortableLumberGrader.Model.InterProcessComm;
+using static PortableLumberGrader.Model.InterProcessComm;
 using static PortableLumberGrader.Model.Translations;
 using PortableLumberGrader.View;
 using System;

@@ -1,7 +1,6 @@
 using ClosedXML.Excel;
 using Zennorio.Log;
 using Zennorio.Utils;
-using Zennorio.Utils.CSharpUtils;
 using Zennorio.WPF.Utils;
 using Microsoft.Win32;
 using NAudio.Wave;

@@ -1,13 +1,12 @@
 using System;
 using System.Windows;
 using System.Windows.Media;
-using Zennorio.FLog;
+using Zennorio.Log;
 using Zennorio.Utils;
-using Zennorio.WPF.Utils.DisposablePattern;
 using PortableLumberGrader.Model;
 using PortableLumberGrader.Model.Audio;
-using PortableLumberGrader.Model.Classification;
-using PortableLumberGrader.Model.DbAudioSamples;
+using static PortableLumberGrader.Model.Classification;
+using static PortableLumberGrader.Model.DbAudioSamples;
 using PortableLumberGrader.View;
 using UnitsNet;
 using static PortableLumberGrader.Model.Audio.AudioPeakDetector;
@@ -343,7 +342,7 @@ namespace PortableLumberGrader.ViewModel
             var classes = vm.Classify();
 
             // MOE
-            if (Classes.IsUnderRange(classes.ClassMOE))
+            if (IsUnderRange(classes.Moe))
             {
                 AppendError(
                     ToErrorMsg(true, "GradeError_MoeTooLow",
@@ -351,7 +350,7 @@ namespace PortableLumberGrader.ViewModel
                                 vm.StaticMoE!.Value.Gigapascals, "GPa", 2));
             }
 
-            if (Classes.IsOverRange(classes.ClassMOE))
+            if (IsOverRange(classes.Moe))
             {
                 AppendError(
                     ToErrorMsg(false, "GradeError_MoeTooHigh",
@@ -360,7 +359,7 @@ namespace PortableLumberGrader.ViewModel
             }
 
             // Density
-            if (Classes.IsUnderRange(classes.ClassDensity))
+            if (IsUnderRange(classes.Density))
             {
                 AppendError(
                     ToErrorMsg(true, "GradeError_DensityTooLow",
@@ -368,7 +367,7 @@ namespace PortableLumberGrader.ViewModel
                                 vm.Density!.Value.KilogramsPerCubicMeter, "kg/m3", 0));
             }
 
-            if (Classes.IsOverRange(classes.ClassDensity))
+            if (IsOverRange(classes.Density))
             {
                 AppendError(
                     ToErrorMsg(false, "GradeError_DensityTooHigh",
@@ -380,9 +379,9 @@ namespace PortableLumberGrader.ViewModel
             ClassificationErrors = errors;
             // A grade name is shown only when no range error was found. Otherwise the box is left
             // empty in the error state.
-            ClassBoxVM.Text = (string.IsNullOrEmpty(errors) ? classes.Comb.Name : NoClassificationString);
+            ClassBoxVM.Text = (string.IsNullOrEmpty(errors) ? classes.Overall.Name : NoClassificationString);
             ClassBoxVM.State = string.IsNullOrEmpty(errors) 
-                ? MeasurementBoxViewModel.BoxState.SpecialCondition 
+                ? MeasurementBoxViewModel.BoxState.OK 
                 : MeasurementBoxViewModel.BoxState.Error;
         }
 

@@ -8,7 +8,7 @@ using UnitsNet;
 
 namespace PortableLumberGrader.ViewModel
 {
-	public class RinstrumForceViewModel : PropertyChangedBase
+	public class RinstrumForceViewModel : DisposableBase.PropertyChangedBase
 	{
 		internal readonly record struct RinstrumMeasurement(Mass Mass, byte[] RawBytes);
 
@@ -19,7 +19,7 @@ namespace PortableLumberGrader.ViewModel
 
 			SerialDeviceVM = new SerialDeviceViewModel(mainVM);
 			SerialDeviceVM.ResetParser.Value = (sender) => ResetParser();
-			SerialDeviceVM.SerialDataReadHandler.Value = (t) => TryParseRinstrum(in t.RawBytes);
+			SerialDeviceVM.SerialDataReadHandler.Value = (t) => TryParseRinstrum(in t.data);
 			TotalWeightBoxVM = new MeasurementBoxViewModel();
 			// Sets the initial "----" disabled display; this must run after TotalWeightBoxVM is
 			// created.
@@ -75,7 +75,7 @@ namespace PortableLumberGrader.ViewModel
 		private void OnLastValueParsedChanged()
 		{
 			RaisePropertyChanged(nameof(LastValueParsed));
-			TotalWeightBoxVM.State = LastValueParsed.HasValue ? MeasurementBoxViewModel.BoxState.Normal : MeasurementBoxViewModel.BoxState.Disabled;
+			TotalWeightBoxVM.State = LastValueParsed.HasValue ? MeasurementBoxViewModel.BoxState.OK : MeasurementBoxViewModel.BoxState.Disabled;
 			if (!LastValueParsed.HasValue)
 				TotalWeightBoxVM.Text = "----";
 			else
