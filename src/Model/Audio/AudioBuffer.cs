@@ -24,11 +24,13 @@ namespace PortableLumberGrader.Model.Audio
         internal static float[] WaveBufferToSamples(byte[] buffer, int bytesRecorded, WaveFormat waveFormat, Channel channel)
         {
             bool isFloat;
-            if (waveFormat.Encoding == WaveFormatEncoding.IeeeFloat && waveFormat.BitsPerSample == 32)
+            // WASAPI reports its formats as extensible; the subformat tells float from PCM.
+            var encoding = waveFormat is WaveFormatExtensible extensible ? extensible.ToStandardWaveFormat().Encoding : waveFormat.Encoding;
+            if (encoding == WaveFormatEncoding.IeeeFloat && waveFormat.BitsPerSample == 32)
             {
                 isFloat = true;
             }
-            else if (waveFormat.Encoding == WaveFormatEncoding.Pcm && waveFormat.BitsPerSample == 16)
+            else if (encoding == WaveFormatEncoding.Pcm && waveFormat.BitsPerSample == 16)
             {
                 isFloat = false;
             }
