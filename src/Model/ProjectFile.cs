@@ -148,7 +148,22 @@ namespace PortableLumberGrader.Model
             }
 
             Directory.CreateDirectory(AppDataProjectDirPath);
+            // Holding the user's file while it is copied turns a file that another program holds
+            // into the user-facing error, as for files inside the folder.
+            FileLocker userFile;
+            try
+            {
+                userFile = FileLocker.Lock(userFilePath, FileMode.Open, false, false, true, false, FileShare.Read);
+            }
+            catch (FileLocker.UserFacingIOException ex)
+            {
+                FLog.Error("Failed to lock project file!", ex);
+                ioException = ex;
+                return null;
+            }
+
             var tempDbFilePath = Path.Combine(AppDataProjectDirPath, CreateTimestampFileName());
+            using (userFile)
             try
             {
                 // The copy overwrites a file with the same timestamp name. On failure it is

@@ -109,20 +109,8 @@ namespace Zennorio.WPF.Utils
             {
                 current = dict ?? throw new ArgumentNullException(nameof(dict));
 
-                if (!isLoadedHandlerRegistered)
-                {
-                    isLoadedHandlerRegistered = true;
-                    EventManager.RegisterClassHandler(typeof(UserControl), FrameworkElement.LoadedEvent, new RoutedEventHandler(OnViewLoaded));
-                    EventManager.RegisterClassHandler(typeof(Window), FrameworkElement.LoadedEvent, new RoutedEventHandler(OnViewLoaded));
-                }
-
-                var app = Application.Current;
-                if (app != null)
-                {
-                    var visited = new HashSet<DependencyObject>();
-                    foreach (Window window in app.Windows)
-                        ApplyToTree(window, dict, visited);
-                }
+                if (IsWpfAvailable)
+                    LabelOpenAndLaterViews(dict);
 
                 IWeakLanguageChangedHandler[] live;
                 lock (handlers)
@@ -141,6 +129,29 @@ namespace Zennorio.WPF.Utils
                         RaiseUnhandledException(ex, "", nameof(SetAppTranslations), 0);
                     }
                 }
+            }
+
+            private static readonly bool IsWpfAvailable =
+                Type.GetType("System.Windows.Application, PresentationFramework, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35") != null;
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            private static void LabelOpenAndLaterViews(TranslationDict dict)
+            {
+                if (!isLoadedHandlerRegistered)
+                {
+                    isLoadedHandlerRegistered = true;
+                    EventManager.RegisterClassHandler(typeof(UserControl), FrameworkElement.LoadedEvent, new RoutedEventHandler(OnViewLoaded));
+                    EventManager.RegisterClassHandler(typeof(Window), FrameworkElement.LoadedEvent, new RoutedEventHandler(OnViewLoaded));
+                }
+
+                var app = Application.Current;
+                if (app != null)
+                {
+                    var visited = new HashSet<DependencyObject>();
+                    foreach (Window window in app.Windows)
+                        ApplyToTree(window, dict, visited);
+                }
+
             }
 
             private static void OnViewLoaded(object sender, RoutedEventArgs e)
