@@ -44,6 +44,9 @@ namespace PortableLumberGrader.Tests
 
             Assert.False(whileHeld);
             Assert.True(afterRelease);
+            // An id that is empty or holds a backslash would not name one mutex.
+            Assert.Throws<ArgumentException>(() => new OSLock(""));
+            Assert.Throws<ArgumentException>(() => new OSLock(@"a\b"));
         }
 
         [Fact]
