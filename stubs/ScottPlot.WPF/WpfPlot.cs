@@ -23,8 +23,9 @@ namespace ScottPlot.WPF
 
         public Plot Plot { get; } = new Plot();
 
-        /// <summary>The stand-in feeds no input to it, so the plot never reacts to the mouse either way.</summary>
-        public UserInputProcessor UserInputProcessor { get; } = new UserInputProcessor(null);
+        /// <summary>The stand-in feeds no input to it, so the plot never reacts to the mouse either way.
+        /// It has no plot control, so disabling it (a lost focus) has no response state to reset.</summary>
+        public UserInputProcessor UserInputProcessor { get; } = new UserInputProcessor(null) { LostFocusAction = _ => { } };
 
         /// <summary>Kept for the callers; the stand-in shows no context menu.</summary>
         public IPlotMenu Menu { get; set; }

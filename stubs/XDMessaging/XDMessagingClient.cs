@@ -28,7 +28,8 @@ namespace XDMessaging
 
     public interface IXDListener : IDisposable
     {
-        /// <summary>Raised on the listener's background thread.</summary>
+        /// <summary>Raised through the synchronization context of the thread that created the listener
+        /// (the UI thread in the program); without one, on the listener's background thread.</summary>
         event EventHandler<XDMessageEventArgs> MessageReceived;
 
         void RegisterChannel(string channelName);

@@ -203,8 +203,9 @@ namespace Zennorio.Streams.Sqlite
             }
             catch
             {
-                // The chunks go back to the front of the queue, so a failed (rolled back) append
-                // loses nothing.
+                // The chunks go back to the front of the queue, so a failed insert loses nothing.
+                // Once all are inserted, they are the caller's transaction's: if the caller rolls it
+                // back later (say, its compression or commit fails), they are not queued again.
                 lock (this.queueLock)
                     this.queue.InsertRange(0, chunks);
                 throw;

@@ -12,7 +12,7 @@ namespace Zennorio.Translation3
     /// All languages of a translation table, read from CSV: UTF-8, comma-separated, RFC 4180 quoting
     /// (a field may be in double quotes, "" is a quote inside it, quoted fields may hold commas and
     /// line breaks). The first row is `category,key,` followed by one culture name per language
-    /// (e.g. `category,key,en,de`); the first language is the default. Every further row is the
+    /// (e.g. `category,key,en-US,de-DE`); the first language is the default. Every further row is the
     /// category (empty = the null category), the key and one text per language; an empty text
     /// means the language has none. Blank lines are ignored.
     /// </summary>

@@ -115,6 +115,11 @@ namespace PortableLumberGrader.Tests
                 }).ToArray();
 
                 Assert.NotEqual(texts[0], texts[1]);
+
+                // The Language menu names each language; the two names differ, and neither is the invariant culture's.
+                var names = languages.Take(2).Select(language => new ViewModel.MainViewModel.LanguageVM(language).DisplayName).ToArray();
+                Assert.NotEqual(names[0], names[1]);
+                Assert.DoesNotContain(new ViewModel.MainViewModel.LanguageVM(System.Globalization.CultureInfo.InvariantCulture).DisplayName, names);
             }
             finally
             {
