@@ -20,6 +20,10 @@ namespace PortableLumberGrader.Model
   /// </summary>
   public class AppSettings
   {
+    // Declared before Current, whose language field is initialised from it.
+    private static readonly CultureInfo DefaultCurrentLanguage =
+      Translations.AllTranslations.GetDefaultLanguageForCurrentSystem();
+
     /// <summary>
     /// The process-wide instance. It is created as non-measurement settings, so its nullable values
     /// may not be set to null and its board dimensions are never kept.
@@ -31,9 +35,6 @@ namespace PortableLumberGrader.Model
     /// not parse, type initialisation fails.
     /// </summary>
     public static Version CurrentAppVersion { get; } = LoadVersion();
-
-    private static readonly CultureInfo DefaultCurrentLanguage =
-      Translations.AllTranslations.GetDefaultLanguageForCurrentSystem();
 
     /// <summary>
     /// Guards the changed flag and the locked properties. Monitor locks are reentrant, so setters

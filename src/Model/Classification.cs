@@ -174,10 +174,10 @@ public static class Classification
         if (moeClass is null) moeClass = Classes.FindClass(settings, moe_c, true);
         if (denClass is null) denClass = Classes.FindClass(settings, den, false);
 
-        // An out-of-range value ranks after every in-range class,
-        // so an in-range class is preferred as the final class.
-        int iMoe = IsUnderRange(moeClass) || IsOverRange(moeClass) ? int.MaxValue : Array.IndexOf(c, moeClass);
-        int iDen = IsUnderRange(denClass) || IsOverRange(denClass) ? int.MaxValue : Array.IndexOf(c, denClass);
+        // An under-range value ranks below every class and an over-range value above them,
+        // so the weaker grade stays the final class.
+        int iMoe = IsUnderRange(moeClass) ? -1 : IsOverRange(moeClass) ? int.MaxValue : Array.IndexOf(c, moeClass);
+        int iDen = IsUnderRange(denClass) ? -1 : IsOverRange(denClass) ? int.MaxValue : Array.IndexOf(c, denClass);
 
         // the lower class index becomes the final class:
         finalClass = iDen < iMoe ? denClass : moeClass;

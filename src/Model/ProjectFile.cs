@@ -123,10 +123,7 @@ namespace PortableLumberGrader.Model
         internal static ProjectFile CreateNew(out FileLocker.UserFacingIOException ioException)
         {
             Directory.CreateDirectory(AppDataProjectDirPath);
-            // Passing default (a null timestamp) names the file after the current local time.
-            string dbFilePath = Path.Combine(
-                AppDataProjectDirPath,
-                CreateTimestampFileName(default));
+            string dbFilePath = CreateFreeTimestampFilePath();
 
             return CreateNewAt(dbFilePath, out ioException);
         }
@@ -162,11 +159,11 @@ namespace PortableLumberGrader.Model
                 return null;
             }
 
-            var tempDbFilePath = Path.Combine(AppDataProjectDirPath, CreateTimestampFileName());
+            var tempDbFilePath = CreateFreeTimestampFilePath();
             using (userFile)
             try
             {
-                // The copy overwrites a file with the same timestamp name. On failure it is
+                // The copy takes a name that no project in the folder has. On failure it is
                 // deleted, so no orphan copy counts toward the folder quota.
                 File.Copy(userFilePath, tempDbFilePath, true);
                 var pf = OpenExistingFile(tempDbFilePath, out ioException);
@@ -273,8 +270,22 @@ namespace PortableLumberGrader.Model
 
             var ts = (timestamp ?? DateTime.Now).ToLocalTime();
             // For example, 14 March 2024 16:33:20 local time gives "2024-03-14_16-33-20.fplg". Two
-            // files created within the same second get the same name.
+            // files created within the same second get the same name; CreateFreeTimestampFilePath
+            // passes over a name that is taken.
             return ts.ToString("yyyy-MM-dd_HH-mm-ss", CultureInfo.InvariantCulture) + ".fplg";
+        }
+
+        /// <summary>
+        /// A path in the project folder named after the current local time. A name that another
+        /// project file already has is passed over for the next second, so no project is overwritten.
+        /// </summary>
+        private static string CreateFreeTimestampFilePath()
+        {
+            var timestamp = DateTime.Now;
+            string path;
+            while (File.Exists(path = Path.Combine(AppDataProjectDirPath, CreateTimestampFileName(timestamp))))
+                timestamp = timestamp.AddSeconds(1);
+            return path;
         }
 
         internal static void EnforceAppDataProjectDirectorySizeQuota()

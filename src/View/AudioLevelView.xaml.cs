@@ -230,11 +230,10 @@ namespace PortableLumberGrader.View
                     var maxFastDb = volumePlotUpdates.Where(i => !i.RedrawOnly).Max(i => i.FastVolumeDb);
 
                     // A NaN maximum means no valid level, so the bar and the clipping warning are
-                    // hidden. The early return also skips the refresh for this tick.
+                    // hidden, and the refresh below shows that.
                     if (double.IsNaN(maxSlowDb) || double.IsNaN(maxFastDb))
                     {
                         this.HidePlotBar_CallFromUI();
-                        return;
                     }
                     else
                     {
@@ -447,8 +446,8 @@ namespace PortableLumberGrader.View
 
             this.VM?.UpdateTriggerWarningLabelVisibility_CallFromUI();
 
-            // This subscription is added on every Loaded. Repeated loads therefore attach
-            // SliderTimer_Tick more than once.
+            // Loaded runs again on every reload, so the handler is detached before it is attached.
+            this.sliderTimer.Tick -= this.SliderTimer_Tick;
             this.sliderTimer.Tick += this.SliderTimer_Tick;
         }
 

@@ -502,9 +502,12 @@ namespace PortableLumberGrader.ViewModel
                             return;
 
                         // With a 0.5 s tick and a 1 s timeout, a gap in data is reported between 1
-                        // s and about 1.5 s after the last buffer.
+                        // s and about 1.5 s after the last buffer; data that resumes restores the
+                        // reading label.
                         if (DateTime.UtcNow - LastDataReceiveTime >= NoDataTimeout)
                             BeginSetStatusLabel_NoData();
+                        else
+                            BeginSetStatusLabel_Reading();
                     }
                     catch (Exception ex)
                     {

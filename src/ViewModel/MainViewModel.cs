@@ -352,6 +352,8 @@ namespace PortableLumberGrader.ViewModel
             }
             catch (Exception ex)
             {
+                // A failed save cancels what asked for it, so unsaved changes are not dropped.
+                cancel = true;
                 MainWindow.HandleException(ex);
             }
         }
@@ -400,6 +402,8 @@ namespace PortableLumberGrader.ViewModel
             }
             catch (Exception ex)
             {
+                // A failed save cancels what asked for it, so unsaved changes are not dropped.
+                cancel = true;
                 MainWindow.HandleException(ex);
             }
         }

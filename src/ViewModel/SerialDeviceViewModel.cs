@@ -119,19 +119,22 @@ namespace PortableLumberGrader.ViewModel {
 			}
 		}
 		/// <summary>
-		/// Losing the selected port while it is not stopped toggles it closed; its return toggles
-		/// it open again, since OpenClosePort opens only from Stopped and closes only from Reading.
+		/// Losing the selected port while it is not stopped toggles it closed; its return opens it
+		/// again from Stopped only if it was open when lost or stopped on an error, so a port the
+		/// user closed stays closed and a working one stays open.
 		/// </summary>
 		private void OnDeviceConnectedStateChanged(DeviceViewModel device, bool oldIsDisconnected, bool newIsDisconnected) {
 			var status = CurrentDeviceStatus;
 			var isSelectedDevice = SelectedDevice == device;
 			if(isSelectedDevice && newIsDisconnected && status != DeviceStatus.Stopped) {
 				OpenClosePort();
+				reopenOnReconnect = true;
 			}
-			if(isSelectedDevice && !newIsDisconnected) {
+			if(isSelectedDevice && !newIsDisconnected && status == DeviceStatus.Stopped && reopenOnReconnect) {
 				OpenClosePort();
 			}
 		}
+		private volatile bool reopenOnReconnect;
 		#endregion
 
 		#region Device Search Timer
@@ -208,6 +211,7 @@ namespace PortableLumberGrader.ViewModel {
 			}
 			// Close ?
 			else if(ChangeDeviceStatus(DeviceStatus.Closing, DeviceStatus.Reading)) {
+				reopenOnReconnect = false;
 				BeginSetStatusLabel_Closing();
 				BeginReleaseCurrentSerialPort();
 			}
@@ -276,8 +280,10 @@ namespace PortableLumberGrader.ViewModel {
 				ChangeDeviceStatus(DeviceStatus.Stopped);
 				if(exception == null)
 					BeginSetStatusLabel_Disabled();
-				else
+				else {
+					reopenOnReconnect = true;
 					BeginSetStatusLabel_Error();
+				}
 				// The parser is reset on every stop so a partial frame from this session is not
 				// joined to data from the next one.
 				ResetParser.Value?.Invoke(this);

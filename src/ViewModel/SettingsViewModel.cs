@@ -462,7 +462,7 @@ namespace PortableLumberGrader.ViewModel
 
                 OKCommand.RaiseCanExecuteChanged();
 
-                ParseDouble(value, 1.0, 99.0);
+                ParseInt32(value, 1, 99);
             }
         }
 

@@ -129,7 +129,8 @@ namespace PortableLumberGrader.Tests
         [Theory]
         [InlineData(true, 11.2, 335, "C24", "C20", "C20")] // the final class is the weaker one
         [InlineData(true, 9.6, 420, "C20", "C45", "C20")]
-        [InlineData(true, 7.0, 289.9, "C14", "-inf", "C14")] // lowest edge is in grade; an out-of-range class is never preferred
+        [InlineData(true, 7.0, 289.9, "C14", "-inf", "-inf")] // lowest edge is in grade; under range is weaker than every class
+        [InlineData(true, 25.1, 335, "+inf", "C20", "C20")] // over range is stronger than every class
         [InlineData(true, 25.1, 1100, "+inf", "+inf", "+inf")] // above the settings' maxima of 25 GPa and 1100 kg/m³
         [InlineData(false, 12.5, 600, "D35", "D45", "D35")]
         [InlineData(false, 9.4, 1501, "-inf", "+inf", "-inf")]

@@ -102,6 +102,12 @@ namespace PortableLumberGrader.Tests
         public void SaveCloseReopen_CopiesIntoTheProjectFolder_AndReadsTheSameRows()
         {
             string userPath = Path.Combine(TestEnv.NewTempDir(), "boards.fplg");
+            // Other projects already named for these seconds keep their files: new and copied projects take free names.
+            Directory.CreateDirectory(ProjectFile.AppDataProjectDirPath);
+            var now = DateTime.Now;
+            var others = Enumerable.Range(0, 5).Select(s => Path.Combine(ProjectFile.AppDataProjectDirPath, ProjectFile.CreateTimestampFileName(now.AddSeconds(s)))).ToArray();
+            foreach (var other in others)
+                File.WriteAllText(other, "other project");
             DateTime creationDate;
             DateTime? lastSaveTime;
             Guid projectId;
@@ -137,6 +143,7 @@ namespace PortableLumberGrader.Tests
                 Assert.Equal(lastSaveTime, reopened.LastSaveTime);
                 Assert.False(reopened.HasChanged);
             }
+            Assert.All(others, other => Assert.Equal("other project", File.ReadAllText(other)));
         }
 
         [Fact]

@@ -92,6 +92,25 @@ namespace PortableLumberGrader.Tests
             }
         }
 
+        [Fact]
+        public void CurrentSettings_BeforeAnyLoad_HoldTheSystemLanguage()
+        {
+            var domain = AppDomain.CreateDomain("before-load", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.SetData(TestEnv.BeforeLoadDomainKey, true);
+                domain.DoCallBack(ReadLanguageBeforeAnyLoad);
+                Assert.NotNull(domain.GetData("language"));
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        private static void ReadLanguageBeforeAnyLoad() =>
+            AppDomain.CurrentDomain.SetData("language", AppSettings.Current.CurrentLanguage?.Name);
+
         [Theory]
         [InlineData("{}", "MinimumSNR_dB", 18.0)] // missing key: the default
         [InlineData("{\"minimumSNR_dB\": 0.5}", "MinimumSNR_dB", 18.0)] // refused by the setter: the value before

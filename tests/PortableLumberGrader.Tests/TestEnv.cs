@@ -27,11 +27,14 @@ namespace PortableLumberGrader.Tests
 
         private static bool isInitialized;
 
+        /// <summary>Set on a domain that a test makes to see the settings before any load; Init leaves such a domain alone.</summary>
+        internal const string BeforeLoadDomainKey = "plg-before-load";
+
         /// <summary>Runs once, from the module initializer and again (doing nothing) from each test class.</summary>
         [ModuleInitializer]
         internal static void Init()
         {
-            if (isInitialized)
+            if (isInitialized || AppDomain.CurrentDomain.GetData(BeforeLoadDomainKey) != null)
                 return;
             isInitialized = true;
             Directory.CreateDirectory(Root);
